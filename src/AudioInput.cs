@@ -153,9 +153,8 @@ internal sealed class MicrophoneCapture : IDisposable
 		using var enumerator = new MMDeviceEnumerator();
 		using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications);
 		capture = new WasapiCapture(device);
-		buffered = new BufferedWaveProvider(capture.WaveFormat)
+		buffered = new BufferedWaveProvider(capture.WaveFormat, TimeSpan.FromSeconds(2))
 		{
-			BufferDuration = TimeSpan.FromSeconds(2),
 			ReadFully = false,
 		};
 		try
