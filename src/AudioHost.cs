@@ -395,7 +395,7 @@ internal sealed class AudioHost : IAsyncDisposable {
             }
         }
         if (!Texts.Available) {
-            Console.Error.WriteLine("The helper texts named by ALMENEX_TEXTE and ALMENEX_VARIANTE are missing or incomplete.");
+            Console.Error.WriteLine("The helper texts named by ARCHX_TEXTE and ARCHX_VARIANTE are missing or incomplete.");
             return 2;
         }
         if (args.Length is 0 or 2 && (args.Length != 2 || args[0] == "--model-directory")) {
