@@ -54,8 +54,8 @@ internal static class Helper
 	}
 
 	/// <summary>Sends request lines to a helper with a temporary model folder.</summary>
-	internal static JsonNode[] Ask(string requests, string variant = "en-GB") =>
-		Run(requests, variant, "--model-directory", Directory.CreateTempSubdirectory().FullName).Lines;
+	internal static (int Code, JsonNode[] Lines, string Error) Ask(string requests, string variant = "en-GB") =>
+		Run(requests, variant, "--model-directory", Directory.CreateTempSubdirectory().FullName);
 
 	internal static JsonNode Reply(this JsonNode[] lines, string id) =>
 		lines.Single(line => (string?)line["id"] == id);

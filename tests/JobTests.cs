@@ -13,7 +13,7 @@ public class JobTests
 	[Fact]
 	public void StatusAnswersWithTheState()
 	{
-		var state = Helper.Ask("{\"id\":\"1\",\"method\":\"status\"}\n").Reply("1")["state"]!;
+		var state = Helper.Ask("{\"id\":\"1\",\"method\":\"status\"}\n").Lines.Reply("1")["state"]!;
 		Assert.Equal("idle", (string?)state["phase"]);
 		Assert.Equal("de-DE", (string?)state["locale"]);
 	}
@@ -21,7 +21,7 @@ public class JobTests
 	[Fact]
 	public void StopEndsWhatRunsAndAnswersIdle()
 	{
-		var lines = Helper.Ask("{\"id\":\"p\",\"method\":\"prepare\",\"locale\":\"en_us\"}\n{\"id\":\"s\",\"method\":\"stop\"}\n");
+		var lines = Helper.Ask("{\"id\":\"p\",\"method\":\"prepare\",\"locale\":\"en_us\"}\n{\"id\":\"s\",\"method\":\"stop\"}\n").Lines;
 		Assert.Contains(lines, line => (string?)line["event"]?["state"]?["utteranceId"] == "p");
 		var state = lines.Reply("s")["state"]!;
 		Assert.Equal("idle", (string?)state["phase"]);
@@ -32,7 +32,7 @@ public class JobTests
 	[Fact]
 	public void RefusesWhatItCannotDoAndEndsOnALineThatIsNoRequest()
 	{
-		var (code, lines, _) = Helper.Run("""
+		var (code, lines, _) = Helper.Ask("""
 			{"id":"a","method":"prepare","locale":"xx-XX"}
 			{"id":"b","method":"startListening","locale":"en-US","mode":"command"}
 			{"id":"c","method":"finishListening"}
@@ -41,7 +41,7 @@ public class JobTests
 			no request
 			{"id":"f","method":"status"}
 
-			""", "en-GB", "--model-directory", Directory.CreateTempSubdirectory().FullName);
+			""");
 		Assert.Equal(
 			["LOCALE_UNSUPPORTED", "INVALID_MODE", "AUDIO_NOT_LISTENING", "AUDIO_UNSUPPORTED", "UNKNOWN_METHOD"],
 			new[] { "a", "b", "c", "d", "e" }.Select(id => (string?)lines.Reply(id)["error"]!["code"]));
@@ -63,7 +63,7 @@ public class JobTests
 	[InlineData("en-GB")]
 	public void VariantPicksItsCatalogueOverSwissGerman(string variant)
 	{
-		var lines = Helper.Ask("{\"id\":\"1\",\"method\":\"speak\"}\n{\"id\":\"2\",\"method\":\"sing\"}\n", variant);
+		var lines = Helper.Ask("{\"id\":\"1\",\"method\":\"speak\"}\n{\"id\":\"2\",\"method\":\"sing\"}\n", variant).Lines;
 		Assert.Equal("AUDIO_UNSUPPORTED", (string?)lines.Reply("1")["error"]!["code"]);
 		Assert.Equal(Helper.Text(variant, "noReadAloud"), (string?)lines.Reply("1")["error"]!["message"]);
 		Assert.Equal(Helper.Text(variant, "unknownMethod") ?? Helper.Text("de-CH", "unknownMethod"),
