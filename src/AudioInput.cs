@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
