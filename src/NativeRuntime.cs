@@ -52,10 +52,7 @@ internal static class NativeRuntime
 					throw new InvalidDataException();
 				NativeLibrary.Load(path);
 			}
-			var order = new List<RuntimeLibrary>(1);
-			CollectionsMarshal.SetCount(order, 1);
-			CollectionsMarshal.AsSpan(order)[0] = RuntimeLibrary.Cpu;
-			RuntimeOptions.RuntimeLibraryOrder = order;
+			RuntimeOptions.RuntimeLibraryOrder = [RuntimeLibrary.Cpu];
 			// Restricting the loader to the CPU variant prevents fallback to
 			// other native builds such as CUDA or Vulkan.
 			string[] languages = [.. WhisperFactory.GetSupportedLanguages()];
