@@ -376,7 +376,7 @@ internal sealed class AudioHost : IAsyncDisposable {
         Console.InputEncoding = new UTF8Encoding(false);
         Console.OutputEncoding = new UTF8Encoding(false);
         if (args.SequenceEqual(["--version"])) {
-            Console.WriteLine("{\"name\":\"dorsavel-windows-audio\",\"version\":1,\"protocolVersion\":1,\"engine\":\"whisper.cpp\",\"modelDownloadBytes\":59707625}");
+            Console.WriteLine($$"""{"name":"dorsavel-windows-audio","version":1,"protocolVersion":1,"engine":"whisper.cpp","modelDownloadBytes":{{ModelStore.ModelBytes}}}""");
             return 0;
         }
         if (args.SequenceEqual(["--runtime-check"])) {
